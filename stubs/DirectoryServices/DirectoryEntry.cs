@@ -26,7 +26,7 @@ namespace System.DirectoryServices
 
         /// <summary>The DN of the path.</summary>
         internal string DistinguishedName {
-            get { string rest = Path.Substring(7); return rest.IndexOf('/') < 0 ? "" : rest.Substring(rest.IndexOf('/') + 1); }
+            get { return Path.Substring(Path.IndexOf('/', 7) + 1); }
         }
 
         /// <summary>
@@ -35,13 +35,10 @@ namespace System.DirectoryServices
         public object NativeObject {
             get {
                 if (mConnection == null) {
-                    int colon = Server.LastIndexOf(':');
+                    string[] hostPort = Server.Split(':');
                     LdapConnection connection = new LdapConnection();
                     try {
-                        if (colon < 0)
-                            connection.Connect(Server, LdapConnection.DEFAULT_PORT);
-                        else
-                            connection.Connect(Server.Substring(0, colon), int.Parse(Server.Substring(colon + 1)));
+                        connection.Connect(hostPort[0], int.Parse(hostPort[1]));
                     }
                     catch (LdapException e) {
                         throw new COMException("The server is not operational.", e);
