@@ -10,7 +10,7 @@ namespace System.DirectoryServices
     /// <summary>
     /// A directory entry named by an "LDAP://host:port/DN" path.
     /// </summary>
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private LdapConnection mConnection;
 
@@ -48,6 +48,11 @@ namespace System.DirectoryServices
                 }
                 return mConnection;
             }
+        }
+
+        public void Dispose() {
+            if (mConnection != null)
+                mConnection.Disconnect();
         }
     }
 }

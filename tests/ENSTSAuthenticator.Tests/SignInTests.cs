@@ -35,6 +35,12 @@ namespace ENSTSAuthenticator.Tests
             Assert.False(alice.IsAdministrator);
             Assert.Contains("<saml:NameID>alice</saml:NameID>", alice.Token);
             Assert.Contains("<saml:Audience>urn:enotebook</saml:Audience>", alice.Token);
+
+            // An assembly path holding a folder; under Mono a backslash is no folder separator, so
+            // the file name itself holds it.
+            File.Copy("STSToken.dll", "plugins\\STSToken.dll", true);
+            mConnection.ConfigElement.SelectSingleNode("stsauthenticate/ststokenprovider").InnerText = "plugins\\STSToken.dll\\STSToken.STSTokenProvider";
+            Assert.Contains("<saml:NameID>alice</saml:NameID>", Validate("alice", "secret").Token);
         }
 
         [Fact]

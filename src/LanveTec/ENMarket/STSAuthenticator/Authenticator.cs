@@ -364,7 +364,6 @@ namespace LanveTec.ENMarket.STSAuthenticator
                                 else
                                     value = mFilterResult.Properties[propertyName][0].ToString();
                                 userName = userName.Replace("%" + propertyName.ToLower() + "%", value);
-                                break;
                             }
                         }
                     }
@@ -372,6 +371,8 @@ namespace LanveTec.ENMarket.STSAuthenticator
                     Utils.WriteLog(mConnection, this.GetType().Name, "Bind", "vUserName: " + vUserName);
 
                     // Attempt to bind
+                    if(mRoot != null)
+                        mRoot.Dispose();
                     mRoot = new DirectoryEntry();
                     mRoot.AuthenticationType = mAuthenticationType;
                     // An empty template binds without a user name, using the process's own

@@ -35,22 +35,19 @@ namespace LanveTec.ENMarket.STSAuthenticator {
         /// implement ISTSToken.
         /// </summary>
         public static ISTSToken GetSTSTokenProvider(XmlElement configElement) {
-            // Both lookups start with "//", so the second searches the whole document, not just
-            // inside stsauthenticate; a missing stsauthenticate tag throws NullReferenceException
-            // here.
-            XmlNode secureEnhanceProvider = configElement.SelectSingleNode("//stsauthenticate").SelectSingleNode("//ststokenprovider");
+            XmlNode secureEnhanceProvider = configElement.SelectSingleNode("//stsauthenticate//ststokenprovider");
             if (secureEnhanceProvider == null)
                 throw new FrameworkException("ststokenprovider tag was not found in the configuration file.");
             string tokenProviderString = secureEnhanceProvider.InnerText;
-            // Splitting on backslash means a path holding folders gives more than two parts; index
-            // 0 is then only the first folder and index 1 the next segment.
+            // The class name follows the last backslash; the parts before it form the assembly path.
             string[] tokenProviderArray = tokenProviderString.Split('\\');
             // An upper bound of 0 means no backslash at all, so there is no class name part.
             if (tokenProviderArray.GetUpperBound(0) == 0)
                 throw new FrameworkException("ststokenprovider tag has wrong format.");
-            string tokenProviderAssemblyPath = tokenProviderArray[0];
-            string tokenProviderClassName = tokenProviderArray[1];
+            string tokenProviderAssemblyPath = String.Join("\\", tokenProviderArray, 0, tokenProviderArray.GetUpperBound(0));
+            string tokenProviderClassName = tokenProviderArray[tokenProviderArray.GetUpperBound(0)];
             Assembly seeAssembly;
+            Exception loadError = null;
             try {
                 // A ".dll" file beside the given path wins over the path as written.
                 if(System.IO.File.Exists(System.IO.Path.ChangeExtension(tokenProviderAssemblyPath, "dll")))
@@ -63,12 +60,13 @@ namespace LanveTec.ENMarket.STSAuthenticator {
                     // When no file is found, the value is tried as an assembly display name
                     // instead.
                     seeAssembly = Assembly.Load(tokenProviderAssemblyPath);
-                } catch (Exception){
+                } catch (Exception ex){
                     seeAssembly = null;
+                    loadError = ex;
                 }
             }
             if(seeAssembly == null) {
-                throw new System.IO.FileNotFoundException("File not found.", tokenProviderAssemblyPath);
+                throw new System.IO.FileNotFoundException("File not found.", tokenProviderAssemblyPath, loadError);
             }
             try {
                 // The type name lookup ignores case and throws if the type is absent.
