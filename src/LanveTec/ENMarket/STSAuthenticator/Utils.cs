@@ -17,8 +17,7 @@ namespace LanveTec.ENMarket.STSAuthenticator {
         /// </summary>
         public static void WriteLog(IConnection connection, string module, string routine, string message) {
             try {
-                Assembly ThisAssembly = Assembly.GetExecutingAssembly();
-                message = "==>> " + ((AssemblyTitleAttribute) Attribute.GetCustomAttribute(ThisAssembly, typeof(AssemblyTitleAttribute))).Title + ": " + module + "." + routine + ": " + message;
+                message = "==>> " + ((AssemblyTitleAttribute) Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute))).Title + ": " + module + "." + routine + ": " + message;
                 if (connection != null) {
                     connection.WriteLogStream(message);
                 }
@@ -35,10 +34,10 @@ namespace LanveTec.ENMarket.STSAuthenticator {
         /// implement ISTSToken.
         /// </summary>
         public static ISTSToken GetSTSTokenProvider(XmlElement configElement) {
-            XmlNode secureEnhanceProvider = configElement.SelectSingleNode("//stsauthenticate//ststokenprovider");
-            if (secureEnhanceProvider == null)
+            XmlNode tokenProviderNode = configElement.SelectSingleNode("//stsauthenticate//ststokenprovider");
+            if (tokenProviderNode == null)
                 throw new FrameworkException("ststokenprovider tag was not found in the configuration file.");
-            string tokenProviderString = secureEnhanceProvider.InnerText;
+            string tokenProviderString = tokenProviderNode.InnerText;
             // The class name follows the last backslash; the parts before it form the assembly path.
             string[] tokenProviderArray = tokenProviderString.Split('\\');
             // An upper bound of 0 means no backslash at all, so there is no class name part.
@@ -46,35 +45,35 @@ namespace LanveTec.ENMarket.STSAuthenticator {
                 throw new FrameworkException("ststokenprovider tag has wrong format.");
             string tokenProviderAssemblyPath = String.Join("\\", tokenProviderArray, 0, tokenProviderArray.GetUpperBound(0));
             string tokenProviderClassName = tokenProviderArray[tokenProviderArray.GetUpperBound(0)];
-            Assembly seeAssembly;
+            Assembly tokenProviderAssembly;
             Exception loadError = null;
             try {
                 // A ".dll" file beside the given path wins over the path as written.
                 if(System.IO.File.Exists(System.IO.Path.ChangeExtension(tokenProviderAssemblyPath, "dll")))
-                    seeAssembly = Assembly.LoadFrom(System.IO.Path.ChangeExtension(tokenProviderAssemblyPath, "dll"));
+                    tokenProviderAssembly = Assembly.LoadFrom(System.IO.Path.ChangeExtension(tokenProviderAssemblyPath, "dll"));
                 else
-                    seeAssembly = Assembly.LoadFrom(tokenProviderAssemblyPath);
+                    tokenProviderAssembly = Assembly.LoadFrom(tokenProviderAssemblyPath);
             }
             catch (System.IO.FileNotFoundException) {
                 try {
                     // When no file is found, the value is tried as an assembly display name
                     // instead.
-                    seeAssembly = Assembly.Load(tokenProviderAssemblyPath);
+                    tokenProviderAssembly = Assembly.Load(tokenProviderAssemblyPath);
                 } catch (Exception ex){
-                    seeAssembly = null;
+                    tokenProviderAssembly = null;
                     loadError = ex;
                 }
             }
-            if(seeAssembly == null) {
+            if(tokenProviderAssembly == null) {
                 throw new System.IO.FileNotFoundException("File not found.", tokenProviderAssemblyPath, loadError);
             }
             try {
                 // The type name lookup ignores case and throws if the type is absent.
-                Type seeType = seeAssembly.GetType(tokenProviderClassName, true, true);
-                if (seeType.GetInterface(STS_INTERFACE_FULL_NAME) == null) {
+                Type tokenProviderType = tokenProviderAssembly.GetType(tokenProviderClassName, true, true);
+                if (tokenProviderType.GetInterface(STS_INTERFACE_FULL_NAME) == null) {
                     throw new FrameworkException("Type " + tokenProviderClassName + " does not implement " + STS_INTERFACE_FULL_NAME + " interface.");
                 }
-                return (ISTSToken) Activator.CreateInstance(seeType);
+                return (ISTSToken) Activator.CreateInstance(tokenProviderType);
             }
             catch (Exception ex) {
                 // Every failure here, including the interface check above, is rewrapped under one
