@@ -153,9 +153,8 @@ namespace LanveTec.ENMarket.STSAuthenticator
         public override void AddUser(IConnection connection, string userName, string password) {
             // Throws rather than returning false: a bind failure and a not-found user get
             // different messages.
-            bool IsAuthenticated = false;
-            IsAuthenticated = AddingUser(((ENSConnection)connection).ConfigElement, userName, (ENSConnection)connection);
-            if(!IsAuthenticated) {
+            bool isAuthenticated = AddingUser(((ENSConnection)connection).ConfigElement, userName, (ENSConnection)connection);
+            if(!isAuthenticated) {
                 if(!mWasBound) {
                     XmlElement vConfigElement = ((ENSConnection)connection).ConfigElement;
                     string InvalidOperationExceptionMessage = "Failed to bind.";
@@ -193,7 +192,7 @@ namespace LanveTec.ENMarket.STSAuthenticator
         {
             bool isAuthenticated = false;
             // 0 until some bind succeeds; once 1, remaining process nodes are skipped.
-            int USER_AUTHENTICATED = 0;
+            int userAuthenticated = 0;
             string InvalidOperationExceptionMessage = "";
             mConnection = conn;
 
@@ -212,7 +211,7 @@ namespace LanveTec.ENMarket.STSAuthenticator
                 // Reset per process so the flag reflects only the last process tried.
                 mWasBound = false;
                 try {
-                    if(vProcessNode != null && USER_AUTHENTICATED < 1) {
+                    if(vProcessNode != null && userAuthenticated < 1) {
                         #region Process
                         
                         isAuthenticated = false;
@@ -272,7 +271,7 @@ namespace LanveTec.ENMarket.STSAuthenticator
                                     Utils.WriteLog(mConnection, this.GetType().Name, "Authenticate", "Calling Bind without username and password");
                                     isAuthenticated = Bind(vMethodNode, userName);
                                     if(isAuthenticated) {
-                                        USER_AUTHENTICATED = 1;
+                                        userAuthenticated = 1;
                                     }
                                 }
                             }
@@ -299,7 +298,7 @@ namespace LanveTec.ENMarket.STSAuthenticator
                         throw;
                     else
                     {
-                        USER_AUTHENTICATED = 0;
+                        userAuthenticated = 0;
                         Utils.WriteLog(mConnection, this.GetType().Name, "Authenticate", ex.Message);
                     }
                 }
@@ -308,7 +307,7 @@ namespace LanveTec.ENMarket.STSAuthenticator
             
 
 
-            // Reflects the last process run, not only the one that set USER_AUTHENTICATED.
+            // Reflects the last process run, not only the one that set userAuthenticated.
             return isAuthenticated;
         }
         #endregion
@@ -461,15 +460,13 @@ namespace LanveTec.ENMarket.STSAuthenticator
                     {
                         int timeOut = Int32.Parse(queryNode.Attributes["timeOut"].Value);
                         // Seconds; e.g. timeOut="30" gives a 30 second client timeout.
-                        TimeSpan ts = new TimeSpan(0, 0, 0, timeOut);
-                        searchFor.ClientTimeout = ts;
+                        searchFor.ClientTimeout = new TimeSpan(0, 0, 0, timeOut);
                     }
                     catch (Exception exp)
                     {
-                        string messageText = "Invalid timeout value. Only integers are allowed " + exp.Message;
-                        InvalidOperationExceptionMessage = messageText;
-                        Utils.WriteLog(mConnection, this.GetType().Name, "Query", messageText);
-                        EVWriter.Write(messageText);
+                        InvalidOperationExceptionMessage = "Invalid timeout value. Only integers are allowed " + exp.Message;
+                        Utils.WriteLog(mConnection, this.GetType().Name, "Query", InvalidOperationExceptionMessage);
+                        EVWriter.Write(InvalidOperationExceptionMessage);
                         throw new InvalidOperationException(InvalidOperationExceptionMessage);
                     }
 
@@ -484,14 +481,12 @@ namespace LanveTec.ENMarket.STSAuthenticator
                     string vBeforeQueryString = vFilterNode.InnerText;
                     Utils.WriteLog(mConnection, this.GetType().Name, "Query", "Before customizer action: filterText = " + vBeforeQueryString);
                     Utils.WriteLog(mConnection, this.GetType().Name, "Query", "Attempting to call method BeforeQuery of customizer with username " + vUserName);
-                    string vAfterQueryString = vBeforeQueryString;
 
-                    Utils.WriteLog(mConnection, this.GetType().Name, "Query", "After customizer action: filterText = " + vAfterQueryString);
+                    Utils.WriteLog(mConnection, this.GetType().Name, "Query", "After customizer action: filterText = " + vBeforeQueryString);
 
                     // Replace the %username% with the username
-                    string vProcessedQueryString = vAfterQueryString.Replace("%username%", EscapeLdapFilterValue(vUserName));
-                    Utils.WriteLog(mConnection, this.GetType().Name, "Query", "After %username% replacement: Filter = " + vProcessedQueryString.ToString());
-                    filterText = vProcessedQueryString;
+                    filterText = vBeforeQueryString.Replace("%username%", EscapeLdapFilterValue(vUserName));
+                    Utils.WriteLog(mConnection, this.GetType().Name, "Query", "After %username% replacement: Filter = " + filterText);
                 }
                 #endregion
 
